@@ -68,7 +68,7 @@ namespace MisfireLauncher {
 
         // Latest published GitHub release, or null if the repo has none yet.
         public static ReleaseInfo Latest() {
-            string url = "https://api.github.com/repos/" + LauncherConfig.Owner + "/" + LauncherConfig.Repo + "/releases/latest";
+            string url = LauncherConfig.Api + "/repos/" + LauncherConfig.Owner + "/" + LauncherConfig.Repo + "/releases/latest";
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
             req.UserAgent = UserAgent;
             req.Accept = "application/vnd.github+json";

@@ -5,6 +5,7 @@ namespace MisfireLauncher {
     static class LauncherConfig {
         public static string Owner = "example-owner";
         public static string Repo  = "misfire";
+        public static string Api   = "https://api.github.com";
         public static string AssetHint = "";
         public static string ExeName   = "Misfire.exe";
         public static string InstallDir = Path.Combine(
@@ -28,6 +29,7 @@ namespace MisfireLauncher {
                         if (val.Length == 0) continue;
                         if (key == "owner") Owner = val;
                         else if (key == "repo") Repo = val;
+                        else if (key == "api") Api = val;
                         else if (key == "exe") ExeName = val;
                         else if (key == "asset") AssetHint = val;
                         else if (key == "installdir") InstallDir = Environment.ExpandEnvironmentVariables(val);
