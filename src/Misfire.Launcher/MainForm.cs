@@ -31,6 +31,7 @@ namespace MisfireLauncher
         private ReleaseInfo latest;
         private string installed;
         private bool cancellable;
+        private bool handedOver;                 // a newer launcher was started in this one's place
         private volatile bool cancelRequested;
 
         public MainForm()
@@ -95,6 +96,15 @@ namespace MisfireLauncher
             prog("Checking for updates", -1);
             latest = null;
             ReleaseInfo rel = Core.Latest();
+            if (rel != null && rel.ManifestUrl.Length > 0)
+            {
+                Manifest man = Patcher.Fetch(rel);
+                handedOver = Patcher.TrySelfUpdate(rel, man);
+                if (handedOver) return UpdateState.Busy;     // the new launcher takes over
+                if (man.Launcher > Core.LauncherVersion)
+                    throw new Exception(rel.Pretty + " needs a newer launcher (version " + man.Launcher + ", this is "
+                                        + Core.LauncherVersion + "). Download the new Misfire-Launcher.exe from its release.");
+            }
             installed = Core.InstalledTag();
             latest = rel;
             if (rel == null || (rel.AssetUrl.Length == 0 && rel.ManifestUrl.Length == 0)) return UpdateState.NoBuild;
@@ -140,7 +150,8 @@ namespace MisfireLauncher
                 OnWindow(delegate
                 {
                     if (error != null) failure = error;
-                    SetState(next);
+                    if (handedOver) Close();
+                    else SetState(next);
                 });
             });
             worker.IsBackground = true;

@@ -341,7 +341,7 @@ namespace MisfireLauncher
         {
             if (rel == null || man == null || rel.LauncherUrl.Length == 0 ||
                 man.Launcher <= 2 || man.LauncherHash.Length != 64) return false;
-            string me = Process.GetCurrentProcess().MainModule.FileName;
+            string me = typeof(Patcher).Assembly.Location;
             string neu = me + ".new", old = me + ".old";
             try
             {
@@ -371,7 +371,7 @@ namespace MisfireLauncher
         {
             try
             {
-                string old = Process.GetCurrentProcess().MainModule.FileName + ".old";
+                string old = typeof(Patcher).Assembly.Location + ".old";
                 if (File.Exists(old)) File.Delete(old);
             }
             catch { }

@@ -202,5 +202,25 @@ namespace Misfire.Launcher.Tests
             Assert.Contains("bad path", Assert.Throws<Exception>(() => Core.Repair(Core.Latest(), Quiet, Never)).Message);
             Assert.False(File.Exists(Path.Combine(LauncherConfig.InstallDir, "escaped.txt")));
         }
+
+        [Fact]
+        public void SelfUpdateRefusesALauncherThatIsNotTheManifestsAndCleansUpTheOldCopy()
+        {
+            server.Publish("v1", Build("one", false), "a newer launcher");
+            ReleaseInfo rel = Core.Latest();
+            Manifest man = Patcher.Fetch(rel);
+            man.LauncherHash = ReleaseServer.Hash(Encoding.UTF8.GetBytes("another launcher"));
+            string launcher = typeof(Patcher).Assembly.Location;
+            byte[] running = File.ReadAllBytes(launcher);
+
+            Assert.False(Patcher.TrySelfUpdate(rel, man));
+            Assert.Contains("v1/Misfire-Launcher.exe", server.Requests);
+            Assert.Equal(running, File.ReadAllBytes(launcher));
+            Assert.False(File.Exists(launcher + ".new"));
+
+            File.WriteAllText(launcher + ".old", "the launcher before an update");
+            Patcher.CleanupOldLauncher();
+            Assert.False(File.Exists(launcher + ".old"));
+        }
     }
 }
