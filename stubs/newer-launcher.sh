@@ -6,12 +6,12 @@
 set -euo pipefail
 stubs="$(cd "$(dirname "$0")" && pwd)"
 release="$stubs/releases/${1:?usage: newer-launcher.sh TAG}"
-version=$(( $(sed -n 's/.*LauncherVersion = \([0-9]*\);.*/\1/p' "$stubs/../src/Launcher/Core.cs") + 1 ))
+version=$(( $(sed -n 's/.*LauncherVersion = \([0-9]*\);.*/\1/p' "$stubs/../src/Misfire.Launcher/Core.cs") + 1 ))
 copy="$(mktemp -d)"
 trap 'rm -rf "$copy"' EXIT
 cp -r "$stubs/../src" "$copy/"
 rm -rf "$copy"/src/*/bin "$copy"/src/*/obj
-sed -i "s/LauncherVersion = [0-9]*;/LauncherVersion = $version;/" "$copy/src/Launcher/Core.cs"
+sed -i "s/LauncherVersion = [0-9]*;/LauncherVersion = $version;/" "$copy/src/Misfire.Launcher/Core.cs"
 sed -i "s/man.Launcher <= [0-9]*/man.Launcher <= $version/" "$copy/src/Misfire.Launcher/Patch.cs"
 dotnet build "$copy/src/Misfire.Launcher" -c Release -v quiet -nologo -o "$copy/out"
 mkdir -p "$release"
