@@ -1,8 +1,7 @@
 #!/usr/bin/env bash
 # Puts a launcher build one version newer than src/ into release TAG of stubs/releases, with
 # launcher.txt saying that the release needs it: what a developer does when a build needs a
-# newer launcher. The build comes from a copy of src/ with the version (and the bound that
-# TrySelfUpdate checks it against) raised by one.
+# newer launcher. The build comes from a copy of src/ with the version raised by one.
 set -euo pipefail
 stubs="$(cd "$(dirname "$0")" && pwd)"
 release="$stubs/releases/${1:?usage: newer-launcher.sh TAG}"
@@ -12,7 +11,6 @@ trap 'rm -rf "$copy"' EXIT
 cp -r "$stubs/../src" "$copy/"
 rm -rf "$copy"/src/*/bin "$copy"/src/*/obj
 sed -i "s/LauncherVersion = [0-9]*;/LauncherVersion = $version;/" "$copy/src/Misfire.Launcher/Core.cs"
-sed -i "s/man.Launcher <= [0-9]*/man.Launcher <= $version/" "$copy/src/Misfire.Launcher/Patch.cs"
 dotnet build "$copy/src/Misfire.Launcher" -c Release -v quiet -nologo -o "$copy/out"
 mkdir -p "$release"
 cp "$copy/out/Misfire-Launcher.exe" "$release/"

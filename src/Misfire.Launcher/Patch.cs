@@ -47,7 +47,7 @@ namespace MisfireLauncher
             var http = r as HttpWebRequest;
             if (http != null)
             {
-                http.UserAgent = "MisfireLauncher/2.0";
+                http.UserAgent = Core.UserAgent;
                 http.ReadWriteTimeout = timeout;
                 http.AllowAutoRedirect = true;
             }
@@ -340,7 +340,7 @@ namespace MisfireLauncher
         public static bool TrySelfUpdate(ReleaseInfo rel, Manifest man)
         {
             if (rel == null || man == null || rel.LauncherUrl.Length == 0 ||
-                man.Launcher <= 2 || man.LauncherHash.Length != 64) return false;
+                man.Launcher <= Core.LauncherVersion || man.LauncherHash.Length != 64) return false;
             string me = typeof(Patcher).Assembly.Location;
             string neu = me + ".new", old = me + ".old";
             try
